@@ -5,11 +5,11 @@ namespace RalriRex.Mcp.Core;
 /// </summary>
 public sealed record PublicacionEfos(
     string Etapa,
-    string OficioSat,
+    string? OficioSat,
     DateOnly? FechaSat,
-    string OficioDof,
+    string? OficioDof,
     DateOnly? FechaDof)
 {
-    /// <summary>Si hubo alguna publicación en la etapa.</summary>
-    public bool TieneDatos => OficioSat.Length > 0 || OficioDof.Length > 0;
+    /// <summary>Si la etapa trae algún oficio o fecha de publicación.</summary>
+    public bool TieneDatos => OficioSat is not null || FechaSat is not null || OficioDof is not null || FechaDof is not null;
 }

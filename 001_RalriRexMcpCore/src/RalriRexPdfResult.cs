@@ -66,6 +66,6 @@ namespace RalriRex.Mcp.Core
 
         /// <summary>La falla se clasifica con el estado recibido.</summary>
         public static RalriRexPdfResult Fail(int status, string error, bool ralriRexManaged = false) =>
-            Fail(ClasificadorFallas.Clasificar(status, error, ralriRexManaged: ralriRexManaged));
+            Fail(ClasificadorFallas.Clasificar(status, error, null, ralriRexManaged: ralriRexManaged));
     }
 }

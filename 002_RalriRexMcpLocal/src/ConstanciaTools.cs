@@ -339,7 +339,7 @@ public sealed class ConstanciaTools(RalriRexApiClient api, LocalSettings setting
     private static string Recomendacion(FielLocalInfo local, bool? sirveRalrirex, FallaRalriRex? falla)
     {
         // Si la credencial de RalriRex falla, ninguna descarga funciona, sea cual sea el origen de la e.firma.
-        if (falla?.Motivo is MotivoFalla.ApiKeySinAutorizacion or MotivoFalla.ApiKeyIncorrecta)
+        if (falla?.Motivo is MotivoFalla.TokenInvalido or MotivoFalla.ApiKeyInvalida)
         {
             return "Ninguna descarga va a funcionar, tampoco con la e.firma de este equipo, hasta que el usuario " +
                    "corrija la credencial de RalriRex en la configuración del servidor MCP.";

@@ -106,7 +106,7 @@ public static class CatalogoConsultas
         TipoRespuesta.Archivo,
         new Parametro[]
         {
-            new("ejercicio", "Ejercicio", TipoParametro.Entero, Descripcion: "Año, por ejemplo 2025."),
+            new("ejercicio", "Ejercicio", TipoParametro.Entero, Ayuda: "Año, por ejemplo 2025."),
             new("mes", "Mes", TipoParametro.Eleccion, "0",
                 Opciones(new[] { ("0", "Todo el año") }
                     .Concat(Enumerable.Range(1, 12).Select(m =>
@@ -146,7 +146,7 @@ public static class CatalogoConsultas
         new Parametro[]
         {
             new("ejercicio", "Ejercicio", TipoParametro.Entero,
-                Descripcion: "Año de la declaración, por ejemplo 2024."),
+                Ayuda: "Año de la declaración, por ejemplo 2024."),
             new("tipoDocumento", "Documento", TipoParametro.Eleccion, "declaracion",
                 Opciones(("declaracion", "Declaración"), ("acuse", "Acuse"))),
         },
@@ -239,15 +239,15 @@ public static class CatalogoConsultas
                 Opciones(("recibidos", "Recibidas"), ("emitidos", "Emitidas"))),
             new("tipoBusqueda", "Buscar por", TipoParametro.Eleccion, "Fecha",
                 Opciones(("Fecha", "Rango de fechas"), ("UUID", "Folio fiscal (UUID)"))),
-            new("desde", "Desde", TipoParametro.Fecha, MostrarSi: ("tipoBusqueda", "Fecha")),
+            new("desde", "Desde", TipoParametro.Fecha, VisibleSi: ("tipoBusqueda", "Fecha")),
             new("hasta", "Hasta", TipoParametro.Fecha,
-                Descripcion: $"Máximo {MaxDiasRango} días entre las dos fechas.",
-                MostrarSi: ("tipoBusqueda", "Fecha")),
-            new("uuid", "UUID", TipoParametro.Texto, MostrarSi: ("tipoBusqueda", "UUID")),
+                Ayuda: $"Máximo {MaxDiasRango} días entre las dos fechas.",
+                VisibleSi: ("tipoBusqueda", "Fecha")),
+            new("uuid", "UUID", TipoParametro.Texto, VisibleSi: ("tipoBusqueda", "UUID")),
             new("estatusFactura", "Estatus", TipoParametro.Eleccion, "-1",
                 Opciones(("-1", "Todas"), ("1", "Vigentes"), ("0", "Canceladas"))),
             new("descargaPdfs", "Descargar también el PDF de cada factura", TipoParametro.Booleano, "false",
-                Descripcion: "Tarda más: el SAT genera un PDF por factura."),
+                Ayuda: "Tarda más: el SAT genera un PDF por factura."),
         },
         ArmarQueryFacturas);
 

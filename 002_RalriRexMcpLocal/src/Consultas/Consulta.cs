@@ -20,7 +20,7 @@ public sealed record DefinicionConsulta(
     string Prefijo,
     TipoRespuesta Respuesta,
     IReadOnlyList<Parametro> Parametros,
-    Func<IReadOnlyDictionary<string,string>, (Dictionary<string,string> Query, string CurpParaResultados)> ArmarQuery)
+    Func<IReadOnlyDictionary<string,string>, (Dictionary<string,string> Query, string? Error)> ArmarQuery)
 {
     /// <summary>
     /// Returns Nombre so list controls display the query's name.

@@ -42,11 +42,11 @@ public sealed class EjecutorConsultas
     {
         var error = Rfc.Validar(rfc, out var normalizado);
         if (error is not null)
-            return ResultadoConsulta.Fallo(rfc, consulta, error, dañada: false);
+            return ResultadoConsulta.Fallo(rfc, consulta, error, llegoAlSat: false);
 
         var (query, antes) = consulta.ArmarQuery(valores);
         if (antes is not null)
-            return ResultadoConsulta.Fallo(normalizado, consulta, antes, dañada: false);
+            return ResultadoConsulta.Fallo(normalizado, consulta, antes, llegoAlSat: false);
 
         FielLocal? fiel;
         try
@@ -57,7 +57,7 @@ public sealed class EjecutorConsultas
         }
         catch (Exception ex) when (ex is FielLocalException or IOException or UnauthorizedAccessException)
         {
-            return ResultadoConsulta.Fallo(normalizado, consulta, ex.Message, dañada: false);
+            return ResultadoConsulta.Fallo(normalizado, consulta, ex.Message, llegoAlSat: false);
         }
 
         if (fiel is null)
@@ -69,7 +69,7 @@ public sealed class EjecutorConsultas
             return ResultadoConsulta.Fallo(
                 normalizado, consulta,
                 $"No hay e.firma de {normalizado} en este equipo ({motivo}). Agrégala en la pestaña Configuración.",
-                dañada: false);
+                llegoAlSat: false);
         }
 
         // The e.firma is checked locally first, so an expired, mismatched or otherwise rejected
@@ -80,7 +80,7 @@ public sealed class EjecutorConsultas
             return ResultadoConsulta.Fallo(
                 normalizado, consulta,
                 "No se envió al SAT: " + verificacion.Mensaje + " Corrígela en la pestaña Configuración.",
-                dañada: false);
+                llegoAlSat: false);
         }
 
         RespuestaApi respuesta;
@@ -97,7 +97,7 @@ public sealed class EjecutorConsultas
         }
         catch (RalriRexApiException ex)
         {
-            return ResultadoConsulta.Fallo(normalizado, consulta, ex.Message, dañada: false);
+            return ResultadoConsulta.Fallo(normalizado, consulta, ex.Message, llegoAlSat: false);
         }
         catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or ArgumentException)
         {
@@ -107,7 +107,7 @@ public sealed class EjecutorConsultas
             return ResultadoConsulta.Fallo(
                 normalizado, consulta,
                 "La llave pública de cifrado que entregó RalriRex no es válida, así que la e.firma no se envió. Intenta de nuevo.",
-                dañada: false);
+                llegoAlSat: false);
         }
 
         if (!respuesta.Exito)
@@ -127,7 +127,7 @@ public sealed class EjecutorConsultas
             // against the account. Repeating it blindly would spend another query.
             return ResultadoConsulta.Fallo(normalizado, consulta,
                 $"La consulta se hizo, pero no se pudo guardar el resultado en {carpeta}: {ex.Message} " +
-                "Revisa la carpeta de PDF antes de repetirla; ya quedó registrada en tu cuenta.", dañada: true);
+                "Revisa la carpeta de PDF antes de repetirla; ya quedó registrada en tu cuenta.", llegoAlSat: true);
         }
     }
 
@@ -147,7 +147,7 @@ public sealed class EjecutorConsultas
 
             // RalriRex limitó la frecuencia: si la espera que indica no pasa del máximo, se respeta y se
             // reintenta una vez.
-            if (resultado.Falla?.Motivo == MotivoFalla.FrecuenciaMaximaFiel && resultado.Falla.RetryAfterSegundos is { } segundos
+            if (resultado.Falla?.Motivo == MotivoFalla.LimiteFrecuencia && resultado.Falla.RetryAfterSegundos is { } segundos
                 && TimeSpan.FromSeconds(segundos) <= EsperaMaximaFrecuencia)
             {
                 // Math.Max keeps the wait at least one second even if Retry-After is zero. There
@@ -182,7 +182,7 @@ public sealed class EjecutorConsultas
     private static ResultadoConsulta DeFalla(string rfc, DefinicionConsulta consulta, FallaRalriRex falla)
     {
         // Sin resultados no es un error: es un documento que RalriRex no tiene.
-        if (falla.StatusCode == 404 && consulta.Respuesta == TipoRespuesta.Zip)
+        if (falla.StatusCode == 404 && consulta.Respuesta == TipoRespuesta.Archivo)
         {
             return new ResultadoConsulta(
                 rfc, consulta, true,
@@ -196,9 +196,9 @@ public sealed class EjecutorConsultas
 
         // These failures concern the account or API key, not the RFC, so every remaining RFC would
         // fail the same way. Per-RFC failures let the batch continue.
-        var detenerLote = falla.Motivo is MotivoFalla.CredencialesRalriRex or MotivoFalla.ApiKeyDeOtraInstalacion
-            or MotivoFalla.PlanSinCobertura or MotivoFalla.LimiteDiarioCliente or MotivoFalla.LimiteMensualCliente
-            or MotivoFalla.TerminosNoAceptados;
+        var detenerLote = falla.Motivo is MotivoFalla.TokenInvalido or MotivoFalla.ApiKeyInvalida
+            or MotivoFalla.PlanSinAcceso or MotivoFalla.CuotaDiaria or MotivoFalla.CuotaMensual
+            or MotivoFalla.TerminosPendientes;
 
         return new ResultadoConsulta(
             rfc, consulta, false,
@@ -222,28 +222,28 @@ public sealed class EjecutorConsultas
         var explicacion = f.Motivo switch
         {
             MotivoFalla.SinRespuesta => "No hubo respuesta de RalriRex.",
-            MotivoFalla.CredencialesRalriRex or MotivoFalla.ApiKeyDeOtraInstalacion =>
+            MotivoFalla.TokenInvalido or MotivoFalla.ApiKeyInvalida =>
                 "RalriRex no aceptó la API key de este equipo. Actualízala en la pestaña Configuración.",
-            MotivoFalla.ContrasenaRechazada => "El SAT rechazó la contraseña de la e.firma.",
-            MotivoFalla.FielVencida => "El certificado de la e.firma está vencido.",
-            MotivoFalla.FielDeOtroRfc => "La e.firma es de otro RFC.",
-            MotivoFalla.GeneroCsd => "Ese certificado es un sello digital (CSD), no una e.firma.",
-            MotivoFalla.FielInvalida or MotivoFalla.FielIncompleta => "La e.firma no es válida o está incompleta.",
-            MotivoFalla.PlanSinCobertura => "Tu plan no incluye esta consulta." + AddOn(f),
-            MotivoFalla.LimiteDiarioCliente =>
+            MotivoFalla.ContrasenaIncorrecta => "El SAT rechazó la contraseña de la e.firma.",
+            MotivoFalla.CertificadoVencido => "El certificado de la e.firma está vencido.",
+            MotivoFalla.CertificadoDeOtroRfc => "La e.firma es de otro RFC.",
+            MotivoFalla.NoEsEfirma => "Ese certificado es un sello digital (CSD), no una e.firma.",
+            MotivoFalla.CertificadoInvalido or MotivoFalla.EfirmaIncompleta => "La e.firma no es válida o está incompleta.",
+            MotivoFalla.PlanSinAcceso => "Tu plan no incluye esta consulta." + AddOn(f),
+            MotivoFalla.CuotaDiaria =>
                 "Se alcanzó el límite diario de esta consulta" + Uso(f) + ". Se reinicia a las 18:00 (hora del centro)." + AddOn(f),
-            MotivoFalla.LimiteMensualCliente => "Se alcanzó el límite mensual de esta consulta" + Uso(f) + "." + AddOn(f),
-            MotivoFalla.LimiteRfc => "Tu plan ya tiene todos los RFC que permite; este RFC es nuevo para la cuenta.",
-            MotivoFalla.TerminosNoAceptados => "Tienes que aceptar los Términos y Condiciones vigentes"
+            MotivoFalla.CuotaMensual => "Se alcanzó el límite mensual de esta consulta" + Uso(f) + "." + AddOn(f),
+            MotivoFalla.LimiteRfcs => "Tu plan ya tiene todos los RFC que permite; este RFC es nuevo para la cuenta.",
+            MotivoFalla.TerminosPendientes => "Tienes que aceptar los Términos y Condiciones vigentes"
                 + (f.UrlTerminos is null ? "" : " en " + f.UrlTerminos) + ".",
-            MotivoFalla.FrecuenciaMaximaFiel =>
+            MotivoFalla.LimiteFrecuencia =>
                 "Demasiadas consultas seguidas" + (f.RetryAfterSegundos is { } s ? $"; intenta en {s} s" : "") + ".",
-            MotivoFalla.FielPausadaPorContrasena =>
+            MotivoFalla.CredencialesPausadas =>
                 "RalriRex pausó este RFC tras contraseñas rechazadas por el SAT"
                 + (f.PausadoHastaUtc is { } hasta ? $", hasta las {Documento.EnMexico(hasta):HH:mm} (hora del centro)" : "")
                 + ", para que el SAT no lo bloquee.",
-            MotivoFalla.SatSinDocumento => "El SAT no entregó el documento; suele ser temporal.",
-            MotivoFalla.SatCaido => "RalriRex no está disponible por el momento.",
+            MotivoFalla.FallaSat => "El SAT no entregó el documento; suele ser temporal.",
+            MotivoFalla.ServicioNoDisponible => "RalriRex no está disponible por el momento.",
             _ => "RalriRex no pudo completar la consulta.",
         };
         // RalriRex's own message is always appended, so the translation never hides the original

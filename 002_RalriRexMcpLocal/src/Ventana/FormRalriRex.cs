@@ -994,7 +994,7 @@ internal sealed class FormRalriRex : Form
     };
 
     /// <summary>Nota de ayuda gris bajo un control.</summary>
-    internal static Label Nota(string texto) => new()
+    internal static Label Nota(string texto = "") => new()
     {
         Text = texto,
         AutoSize = true,

@@ -173,7 +173,7 @@ internal sealed class PanelConsultas : UserControl
                     campo = numero;
                     break;
 
-                case TipoParametro.Opcion:
+                case TipoParametro.Eleccion:
                     campo = Combo(p);
                     break;
 
