@@ -33,3 +33,18 @@ public sealed class Temporal : IDisposable
 
     public void Dispose() => Directory.Delete(Ruta, recursive: true);
 }
+
+/// <summary>Responde cada petición con <paramref name="responder"/> y guarda lo que recibió.</summary>
+public sealed class ManejadorFalso(Func<HttpRequestMessage, HttpResponseMessage> responder) : HttpMessageHandler
+{
+    public List<HttpRequestMessage> Peticiones { get; } = [];
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        Peticiones.Add(request);
+        return Task.FromResult(responder(request));
+    }
+
+    public static HttpResponseMessage Texto(System.Net.HttpStatusCode status, string cuerpo, string tipo = "text/plain") =>
+        new(status) { Content = new StringContent(cuerpo, System.Text.Encoding.UTF8, tipo) };
+}
