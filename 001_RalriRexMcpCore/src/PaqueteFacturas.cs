@@ -168,11 +168,11 @@ public sealed class PaqueteFacturas
     }
 
     /// <summary>
-    /// Non-string and empty values give null. Text is trimmed.
+    /// Non-string, empty and whitespace-only values give null. Text is trimmed.
     /// </summary>
     private static string? Texto(JsonElement e, string nombre) =>
-        Propiedad(e, nombre) is { ValueKind: JsonValueKind.String } v && v.GetString() is { Length: > 0 } t
-            ? t.Trim() : null;
+        Propiedad(e, nombre) is { ValueKind: JsonValueKind.String } v && v.GetString()?.Trim() is { Length: > 0 } t
+            ? t : null;
 
     private static byte[]? Bytes(JsonElement e, string nombre)
     {

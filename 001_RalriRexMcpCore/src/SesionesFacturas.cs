@@ -63,6 +63,14 @@ namespace RalriRex.Mcp.Core
             // Runs one request per key at a time. A cancelled wait throws before try, so a
             // semaphore never taken is not released.
             await sesion.Candado.WaitAsync(ct);
+            // Purgar removes an entry only while holding its lock. One removed before this call
+            // took the lock is let go, and the call waits on the key's current session instead.
+            while (!sesiones.TryGetValue(clave, out var vigente) || vigente != sesion)
+            {
+                sesion.Candado.Release();
+                sesion = sesiones.GetOrAdd(clave, _ => new Sesion());
+                await sesion.Candado.WaitAsync(ct);
+            }
 
             try
             {
@@ -171,7 +179,7 @@ namespace RalriRex.Mcp.Core
 
         /// <summary>
         /// Tira las sesiones vencidas para no crecer de por vida. Sólo toca las que nadie
-        /// está usando (CurrentCount 1).
+        /// está usando (su candado se toma sin esperar).
         /// </summary>
         private void Purgar()
         {
@@ -179,11 +187,14 @@ namespace RalriRex.Mcp.Core
 
             foreach (var (clave, sesion) in sesiones)
             {
-                // A CurrentCount of 1 means no call holds this key's lock.
-                if (sesion.ExpiraUtc <= ahora && sesion.Candado.CurrentCount == 1)
+                // Taking the lock without waiting means no call holds this key's lock, and none
+                // can use the session while it is removed. The expiry is read under the lock.
+                if (sesion.Candado.Wait(0))
                 {
                     // Removes the entry only if the key still maps to this same instance.
-                    sesiones.TryRemove(new KeyValuePair<string, Sesion>(clave, sesion));
+                    if (sesion.ExpiraUtc <= ahora)
+                        sesiones.TryRemove(new KeyValuePair<string, Sesion>(clave, sesion));
+                    sesion.Candado.Release();
                 }
             }
         }

@@ -127,8 +127,12 @@ public static class CarpetaEfirmas
         // The RFC is normalized so the folder name matches the one Agregar created.
         if (!Rfc.TryNormalize(rfc, out var normalizado))
             throw new FielLocalException($"'{rfc}' no tiene formato de RFC.");
+        // As in Agregar, the folder must be fully qualified so nothing under the current directory
+        // is deleted.
+        if (string.IsNullOrWhiteSpace(fielDir) || !Path.IsPathFullyQualified(fielDir))
+            throw new FielLocalException("Elige primero la carpeta de e.firmas.");
 
-        var carpeta = Path.Combine(fielDir!, normalizado);
+        var carpeta = Path.Combine(fielDir, normalizado);
         // A missing folder returns null instead of throwing. borrarCarpeta can replace the default
         // recursive delete.
         if (!Directory.Exists(carpeta)) return null;

@@ -23,7 +23,8 @@ public sealed class LlaveCifradoCache(TimeProvider time)
             return previo.Valor;
         var actual = await obtener(ct);
         // Expiry counts from when the read finished: a read ending at 10:00 is reused until 11:00.
-        _actual = (actual!, time.GetUtcNow() + TiempoDeVida);
+        // A null read is not stored, so the next call asks again.
+        if (actual is not null) _actual = (actual, time.GetUtcNow() + TiempoDeVida);
         return actual!;
     }
 

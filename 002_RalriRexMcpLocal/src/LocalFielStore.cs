@@ -256,8 +256,9 @@ public static class LocalFielStore
         if (carpeta is not null && File.Exists(Path.Combine(carpeta, ArchivoContrasena)))
             return File.ReadAllText(Path.Combine(carpeta, ArchivoContrasena)).Trim();
 
-        // The RFC-specific variable takes precedence over the general one.
-        var password = env($"RALRIREX_FIEL_PASSWORD_{rfc}") ?? env("RALRIREX_FIEL_PASSWORD");
+        // The RFC-specific variable takes precedence over the general one; an empty one counts as
+        // unset, as in FuenteContrasena.
+        var password = env($"RALRIREX_FIEL_PASSWORD_{rfc}") is { Length: > 0 } propia ? propia : env("RALRIREX_FIEL_PASSWORD");
         if (!string.IsNullOrEmpty(password))
             return password;
 

@@ -32,6 +32,8 @@ public sealed class VentanaConfiguracion : IVentanaConfiguracion
 
             try
             {
+                // The previous process has ended here, so its handle and readers are released.
+                _abierta?.Dispose();
                 _abierta = Process.Start(comando);
                 if (_abierta is null)
                 {

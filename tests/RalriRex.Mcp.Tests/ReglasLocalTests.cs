@@ -167,6 +167,16 @@ public sealed class ReglasLocalTests
         Assert.Equal((true, false, false), (desdeArchivo("RALRIREX_API_KEY"), desdeArchivo("RALRIREX_FIEL_DIR"), desdeArchivo("RALRIREX_OUTPUT_DIR")));
     }
 
+    [Fact]
+    public async Task Llave_de_cifrado_no_guarda_una_lectura_nula()
+    {
+        var cache = new LlaveCifradoCache(TimeProvider.System);
+        var lecturas = new Queue<string?>([null, "PEM"]);
+        Assert.Null(await cache.ObtenerAsync(_ => Task.FromResult(lecturas.Dequeue()), default));
+        Assert.Equal("PEM", await cache.ObtenerAsync(_ => Task.FromResult(lecturas.Dequeue()), default));
+        Assert.Equal("PEM", await cache.ObtenerAsync(_ => Task.FromResult(lecturas.Dequeue()), default));
+    }
+
     private static string Jwt(DateTimeOffset vence) =>
         "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{{\"exp\":{vence.ToUnixTimeSeconds()}}}")).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".firma";
 

@@ -20,6 +20,8 @@ internal sealed class PanelConsultas : UserControl
     private readonly Label _lblRfcs = FormRalriRex.Nota();
     private readonly ComboBox _consulta = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 340 };
     private readonly TableLayoutPanel _parametros = new() { ColumnCount = 2, AutoSize = true };
+    /// <summary>La ayuda de los campos de la consulta elegida.</summary>
+    private readonly ToolTip _ayuda = new();
     private readonly Button _btnEjecutar = FormRalriRex.Boton("Ejecutar");
     private readonly Button _btnCancelar = FormRalriRex.Boton("Cancelar");
     private readonly ProgressBar _progreso = new() { Style = ProgressBarStyle.Continuous, Width = 220, Visible = false };
@@ -138,7 +140,10 @@ internal sealed class PanelConsultas : UserControl
     {
         _parametros.SuspendLayout();
         // The form is cleared before the type check, so a selection that is not a query leaves it
-        // empty.
+        // empty. The old fields and their help are disposed, since Clear only detaches them.
+        _ayuda.RemoveAll();
+        foreach (Control viejo in _parametros.Controls.Cast<Control>().ToList())
+            viejo.Dispose();
         _parametros.Controls.Clear();
         _controles.Clear();
 
@@ -197,7 +202,7 @@ internal sealed class PanelConsultas : UserControl
             }
 
             if (p.Ayuda is not null)
-                new ToolTip().SetToolTip(campo, p.Ayuda);
+                _ayuda.SetToolTip(campo, p.Ayuda);
             // Only combo changes re-evaluate visibility, so conditions can depend only on option
             // keys.
             if (campo is ComboBox reCombo)
