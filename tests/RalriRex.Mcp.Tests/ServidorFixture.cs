@@ -31,7 +31,7 @@ public sealed class ServidorFixture : IAsyncLifetime
         {
             Command = "dotnet",
             // The server runs from its own build folder: this one shares ASP.NET's framework with the stand-in.
-            Arguments = [Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "RalriRex.Mcp.Tests"), "002_RalriRexMcpLocal"), "ralrirex-mcp.dll")],
+            Arguments = [Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "RalriRex.Mcp.Tests"), "RalriRex.Mcp.Local"), "ralrirex-mcp.dll")],
             EnvironmentVariables = new Dictionary<string, string?>
             {
                 ["RALRIREX_API_URL"] = Url,
