@@ -38,7 +38,7 @@ public sealed class AlmacenConfiguracion
     /// The cache holds the file's last write time in UTC, its length, the parsed result and the
     /// problem text. A rewrite that keeps both the same time and the same size is not detected.
     /// </summary>
-    private (DateTime, long, ConfiguracionGuardada, string?)? _cache;
+    private (DateTime Fecha, long Tamano, ConfiguracionGuardada Config, string? Problema)? _cache;
 
     public AlmacenConfiguracion(string ruta, IProtectorSecretos protector)
     {
@@ -58,7 +58,7 @@ public sealed class AlmacenConfiguracion
     /// archivo corrupto (devuelve null) para no tumbar el servidor; quien quiera decirle a la usuaria
     /// que vuelva a correr <c>configurar.cmd</c> mira aquí.
     /// </summary>
-    public string? Problema { get { lock (_candado) { return _cache?.Item4; } } }
+    public string? Problema { get { lock (_candado) { return _cache?.Problema; } } }
 
     /// <summary>
     /// Lo guardado, o <c>null</c> si no hay nada o si no se pudo leer (ver <see cref="Problema"/>).
@@ -78,9 +78,9 @@ public sealed class AlmacenConfiguracion
         // cambia fecha y tamaño y recarga solo.
         lock (_candado)
         {
-            if (_cache is { } guardado && guardado.Item1 == archivo.LastWriteTimeUtc
-                                       && guardado.Item2 == archivo.Length)
-                return guardado.Item3;
+            if (_cache is { } guardado && guardado.Fecha == archivo.LastWriteTimeUtc
+                                       && guardado.Tamano == archivo.Length)
+                return guardado.Config;
 
             (ConfiguracionGuardada? config, string? problema) = LeerArchivo();
             // Failed reads are cached too, so Problema keeps its message until the file changes.

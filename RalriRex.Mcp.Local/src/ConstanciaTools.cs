@@ -80,9 +80,9 @@ public sealed class ConstanciaTools(RalriRexApiClient api, LocalSettings setting
     /// </summary>
     private CallToolResult? ConfiguracionPendiente()
     {
-        // Item1 of LeerCredencial is the credential. Reading it again here lets a credential added
-        // after startup count without a restart.
-        if (settings.Credencial is not null || LocalSettings.LeerCredencial(entorno.Leer).Item1 is not null)
+        // Reading the credential again here lets a credential added after startup count without a
+        // restart.
+        if (settings.Credencial is not null || LocalSettings.LeerCredencial(entorno.Leer).Credencial is not null)
         {
             return null;
         }
@@ -294,7 +294,7 @@ public sealed class ConstanciaTools(RalriRexApiClient api, LocalSettings setting
 
     private static string TextoEstado(string rfc, FielLocalInfo local, EstadoEfirmaResult remoto)
     {
-        string aEnElEquipo = local.Lista
+        string enElEquipo = local.Lista
             ? $"sí: {local.Archivos} en {local.Carpeta}, contraseña desde {local.FuenteContrasena}."
             : "no (" + local.MotivoNoLista(rfc) + ").";
         string enRalrirex;
@@ -329,7 +329,7 @@ public sealed class ConstanciaTools(RalriRexApiClient api, LocalSettings setting
         }
 
         var recomendacion = Recomendacion(local, sirveRalrirex, remoto.Falla);
-        return $"e.firma de {rfc}. En este equipo: {aEnElEquipo} Registrada en RalriRex: {enRalrirex} {recomendacion}";
+        return $"e.firma de {rfc}. En este equipo: {enElEquipo} Registrada en RalriRex: {enRalrirex} {recomendacion}";
     }
 
     /// <summary>

@@ -236,12 +236,12 @@ public static class LocalFielStore
 
     private static string? Unico(string carpeta, string patron)
     {
-        var se = Directory.GetFiles(carpeta, patron);
+        var archivos = Directory.GetFiles(carpeta, patron);
         // Two or more matches throw instead of picking one arbitrarily.
-        return se.Length switch
+        return archivos.Length switch
         {
             0 => null,
-            1 => se[0],
+            1 => archivos[0],
             _ => throw new FielLocalException($"Hay más de un archivo {patron} en {carpeta}; deja solo uno."),
         };
     }

@@ -48,12 +48,12 @@ public static class VerificadorEfirmaLocal
                     return new VerificacionEfirma(false, "El .cer no es un certificado válido.", null, null);
                 }
 
-                using var laveKey = RSA.Create();
+                using var llavePrivada = RSA.Create();
                 try
                 {
                     // The .key is imported as PKCS#8 encrypted with the password. A wrong password
                     // and a damaged file fail the same way.
-                    laveKey.ImportEncryptedPkcs8PrivateKey(fiel.Contrasena.AsSpan(), fiel.LlavePrivada ?? [], out _);
+                    llavePrivada.ImportEncryptedPkcs8PrivateKey(fiel.Contrasena.AsSpan(), fiel.LlavePrivada ?? [], out _);
                 }
                 catch (CryptographicException)
                 {
@@ -68,7 +68,7 @@ public static class VerificadorEfirmaLocal
                 // The pair matches when the RSA modulus of the .cer equals that of the .key. A
                 // certificate without an RSA key counts as a mismatch.
                 if (publica is null || !publica.ExportParameters(false).Modulus.AsSpan()
-                        .SequenceEqual(laveKey.ExportParameters(false).Modulus))
+                        .SequenceEqual(llavePrivada.ExportParameters(false).Modulus))
                 {
                     return new VerificacionEfirma(false,
                         "El .key no corresponde a este .cer: revisa que sean de la misma e.firma.",

@@ -31,7 +31,7 @@ public static class CatalogoConsultas
     /// <summary>
     /// Query builder for lookups with no inputs: empty query and no error.
     /// </summary>
-    private static (Dictionary<string, string> Query, string? Error) Sin() => (new Dictionary<string, string>(), null);
+    private static (Dictionary<string, string> Query, string? Error) SinParametros() => (new Dictionary<string, string>(), null);
 
     // -- Constancia de Situación Fiscal --
     // La CSF y la Opinión usan el endpoint que publica el módulo de documentos.
@@ -43,7 +43,7 @@ public static class CatalogoConsultas
         "CSF",
         TipoRespuesta.Pdf,
         Array.Empty<Parametro>(),
-        _ => Sin());
+        _ => SinParametros());
 
     public static readonly DefinicionConsulta Opinion = new(
         "oc",
@@ -53,7 +53,7 @@ public static class CatalogoConsultas
         "OC",
         TipoRespuesta.Pdf,
         Array.Empty<Parametro>(),
-        _ => Sin());
+        _ => SinParametros());
 
     public static readonly DefinicionConsulta InformacionFiscal = new(
         "infofiscal",
@@ -63,7 +63,7 @@ public static class CatalogoConsultas
         "InfoFiscal",
         TipoRespuesta.InformacionFiscal,
         Array.Empty<Parametro>(),
-        _ => Sin());
+        _ => SinParametros());
 
     /// <summary>
     /// Always asks for the files to be downloaded; this lookup takes no user input.
@@ -195,11 +195,11 @@ public static class CatalogoConsultas
         // is not null past this check.
         if (v.GetValueOrDefault("tipoBusqueda") == "UUID")
         {
-            var solicita = v.GetValueOrDefault("uuid")?.Trim();
-            if (!Guid.TryParse(solicita, out _))
+            var uuid = v.GetValueOrDefault("uuid")?.Trim();
+            if (!Guid.TryParse(uuid, out _))
                 return (query, "Escribe un UUID (folio fiscal) válido, por ejemplo 6F9619FF-8B86-D011-B42D-00C04FC964FF.");
             query["tipoBusqueda"] = "UUID";
-            query["UUID"] = solicita!;
+            query["UUID"] = uuid!;
             return (query, null);
         }
 

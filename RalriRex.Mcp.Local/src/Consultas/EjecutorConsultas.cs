@@ -44,9 +44,9 @@ public sealed class EjecutorConsultas
         if (error is not null)
             return ResultadoConsulta.Fallo(rfc, consulta, error, llegoAlSat: false);
 
-        var (query, antes) = consulta.ArmarQuery(valores);
-        if (antes is not null)
-            return ResultadoConsulta.Fallo(normalizado, consulta, antes, llegoAlSat: false);
+        var (query, errorValores) = consulta.ArmarQuery(valores);
+        if (errorValores is not null)
+            return ResultadoConsulta.Fallo(normalizado, consulta, errorValores, llegoAlSat: false);
 
         FielLocal? fiel;
         try
@@ -171,7 +171,7 @@ public sealed class EjecutorConsultas
         DefinicionConsulta consulta, Dictionary<string, string> query, string rfc, FielLocal fiel, CancellationToken ct)
     {
         var llavePublica = await _llave.ObtenerAsync(
-            sigilo => _api.ObtenerLlavePublicaCifradoAsync(null, sigilo), ct).ConfigureAwait(false);
+            c => _api.ObtenerLlavePublicaCifradoAsync(null, c), ct).ConfigureAwait(false);
 
         FielCifrada cifrada = RalriRex.Mcp.Core.FielEncryptor.Cifrar(
             llavePublica, fiel.Certificado, fiel.LlavePrivada, fiel.Pfx, fiel.Contrasena);

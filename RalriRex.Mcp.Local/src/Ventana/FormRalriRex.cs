@@ -382,13 +382,13 @@ internal sealed class FormRalriRex : Form
     private void RefrescarEntorno()
     {
         // Only variables with a normalized value are listed. An empty list hides the warning.
-        var son = VariablesConfigurables
+        var definidas = VariablesConfigurables
             .Where(v => Entorno.Normalizar(Environment.GetEnvironmentVariable(v)) is not null)
             .ToList();
-        _lblEntorno.Text = son.Count == 0
+        _lblEntorno.Text = definidas.Count == 0
             ? ""
             : "⚠ En este equipo hay variables de entorno que tienen prioridad sobre lo que guardes aquí: " +
-              string.Join(", ", son) + ". Quítalas de la configuración del servidor MCP si quieres que " +
+              string.Join(", ", definidas) + ". Quítalas de la configuración del servidor MCP si quieres que " +
               "se use esta ventana.";
     }
 
@@ -581,8 +581,8 @@ internal sealed class FormRalriRex : Form
         {
             // Only scheme, host and port of the web URL are kept; any path or query is dropped
             // before it is handed to ReceptorLoopback.
-            var recibidor = new Uri(_webUrl).GetLeftPart(UriPartial.Authority);
-            using var receptor = ReceptorLoopback.Iniciar(recibidor);
+            var origen = new Uri(_webUrl).GetLeftPart(UriPartial.Authority);
+            using var receptor = ReceptorLoopback.Iniciar(origen);
 
             Process.Start(new ProcessStartInfo(receptor.UrlConectar(_webUrl)) { UseShellExecute = true });
             Mostrar(_lblLogin, "Esperando a que autorices en el navegador…", SystemColors.GrayText);
@@ -758,11 +758,11 @@ internal sealed class FormRalriRex : Form
         {
             // Files are copied again only when the dialog reports they changed; otherwise the
             // entry's current folder is kept and only the password is updated.
-            var carpetaDe = dialogo.ArchivosCambiados
+            var carpetaRfc = dialogo.ArchivosCambiados
                 ? CarpetaEfirmas.Agregar(carpeta, rfc, alta.Certificado, alta.Llave, alta.Pfx, reemplazar: true)
                 : entrada.Carpeta;
 
-            var antiguo = LocalFielStore.ArchivoContrasenaEnClaro(carpetaDe);
+            var antiguo = LocalFielStore.ArchivoContrasenaEnClaro(carpetaRfc);
             if (antiguo is not null) _contrasenasTxtPorBorrar.Add(antiguo);
 
             _borrador = _borrador.ConPasswordRfc(rfc, alta.Contrasena);
@@ -843,8 +843,8 @@ internal sealed class FormRalriRex : Form
         {
             // A cancel in the error dialog of the Recycle Bin move surfaces as
             // OperationCanceledException, which the catch below reports.
-            CarpetaEfirmas.Quitar(carpeta, rfc, carpetaDe =>
-                Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(carpetaDe,
+            CarpetaEfirmas.Quitar(carpeta, rfc, carpetaRfc =>
+                Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(carpetaRfc,
                     Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
                     Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin));
 

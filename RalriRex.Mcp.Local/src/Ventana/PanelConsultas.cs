@@ -205,8 +205,8 @@ internal sealed class PanelConsultas : UserControl
                 _ayuda.SetToolTip(campo, p.Ayuda);
             // Only combo changes re-evaluate visibility, so conditions can depend only on option
             // keys.
-            if (campo is ComboBox reCombo)
-                reCombo.SelectedIndexChanged += (_, _) => AplicarVisibilidad();
+            if (campo is ComboBox combo)
+                combo.SelectedIndexChanged += (_, _) => AplicarVisibilidad();
 
             _parametros.Controls.Add(etiqueta, 0, fila);
             _parametros.Controls.Add(campo, 1, fila);
@@ -243,7 +243,7 @@ internal sealed class PanelConsultas : UserControl
             // VisibleSi is a (key, value) pair. The field shows when there is no condition or when
             // the current value of that key equals the value. Hidden fields are still returned by
             // Valores.
-            bool visible = p.VisibleSi is not { } condicion || valores.GetValueOrDefault(condicion.Item1) == condicion.Item2;
+            bool visible = p.VisibleSi is not { } condicion || valores.GetValueOrDefault(condicion.ParamOrigen) == condicion.ValorRequerido;
             campoControl.Visible = visible;
             etiqueta.Visible = visible;
         }
@@ -281,12 +281,12 @@ internal sealed class PanelConsultas : UserControl
         HashSet<string> marcados = _rfcs.CheckedItems.Cast<string>().ToHashSet();
         _rfcs.Items.Clear();
 
-        Func<string, string?> read = Env;
-        string? carpeta = read("RALRIREX_FIEL_DIR");
+        Func<string, string?> leer = Env;
+        string? carpeta = leer("RALRIREX_FIEL_DIR");
         IReadOnlyList<EntradaEfirma> entradas;
         try
         {
-            entradas = CarpetaEfirmas.Listar(carpeta, read);
+            entradas = CarpetaEfirmas.Listar(carpeta, leer);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
