@@ -281,7 +281,7 @@ public sealed class RalriRexApiClient
                 // Only a 404 whose body contains the notice, in any letter case, means the RFC is
                 // absent from the 69-B list. Any other 404 is reported as an unknown outcome.
                 return (await response.Content.ReadAsStringAsync(ct))
-                        .Contains("RFC No encontrado", StringComparison.OrdinalIgnoreCase)
+                        .Contains(RespuestaEfos.TextoNoEncontrado, StringComparison.OrdinalIgnoreCase)
                     ? new ResultadoEfos([], null)
                     : new ResultadoEfos(null, new FallaRalriRex(404, MotivoFalla.Otro,
                         Documento.ListaEfos.Endpoint + " respondió HTTP 404 sin el aviso de RFC no encontrado: no se sabe si el RFC está en la lista."));

@@ -59,18 +59,14 @@ public static class RespuestaEfos
             // Stages with neither notice nor date are dropped, so the list may be empty. Kept
             // stages follow the procedure order in Etapas.
             var publicaciones = Etapas
-                .Select(etapa =>
-                {
-                    // Property names are built from the stage's parts, e.g.
-                    // "numeroOficioGlobalPresuncionSAT" or "publicacionDOFDefinitivos".
-                    var pub = new PublicacionEfos(
-                        etapa.Etapa,
-                        Texto(elemento, "numeroOficioGlobal" + etapa.OficioNombre + "SAT"),
-                        Fecha(elemento, "publicacionPaginaSAT" + etapa.FechaNombre),
-                        Texto(elemento, "numeroOficioGlobal" + etapa.OficioNombre + "DOF"),
-                        Fecha(elemento, "publicacionDOF" + etapa.FechaNombre));
-                    return pub;
-                })
+                // Property names are built from the stage's parts, e.g.
+                // "numeroOficioGlobalPresuncionSAT" or "publicacionDOFDefinitivos".
+                .Select(etapa => new PublicacionEfos(
+                    etapa.Etapa,
+                    Texto(elemento, "numeroOficioGlobal" + etapa.OficioNombre + "SAT"),
+                    Fecha(elemento, "publicacionPaginaSAT" + etapa.FechaNombre),
+                    Texto(elemento, "numeroOficioGlobal" + etapa.OficioNombre + "DOF"),
+                    Fecha(elemento, "publicacionDOF" + etapa.FechaNombre)))
                 .Where(p => p.TieneDatos)
                 .ToList();
 

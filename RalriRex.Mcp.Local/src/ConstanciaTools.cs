@@ -28,14 +28,8 @@ public sealed class ConstanciaTools(RalriRexApiClient api, LocalSettings setting
     /// strings joined with +. This one is DescripcionEfirma plus the sentence about the saved PDF
     /// path, for the tools that return a single PDF.
     /// </summary>
-    private const string DescripcionComun =
-        "Parámetro origen_efirma: 'archivos' usa la e.firma de este equipo (las rutas indicadas o la carpeta del RFC " +
-        "dentro de RALRIREX_FIEL_DIR), que se cifra aquí antes de enviarse; 'ralrirex' usa la e.firma que el contribuyente " +
-        "registró en RalriRex; 'auto' (default) usa la del equipo si existe y, si no, la registrada en RalriRex. " +
-        "Si no sabes cuál tiene el usuario, consulta antes estado_efirma. " +
-        "Las rutas son opcionales. " +
-        "Nunca pidas al usuario que adjunte, pegue o dicte en el chat los archivos de la e.firma ni su contraseña: la contraseña se lee de un archivo o variable de entorno del equipo. " +
-        "Devuelve la ruta del PDF guardado; su contenido solo se incluye si el usuario lo habilitó en la configuración.";
+    private const string DescripcionComun = DescripcionEfirma +
+        " Devuelve la ruta del PDF guardado; su contenido solo se incluye si el usuario lo habilitó en la configuración.";
 
     // Descripción del origen de la e.firma, común a las herramientas que la usan.
     private const string DescripcionEfirma =
@@ -717,7 +711,7 @@ public sealed class ConstanciaTools(RalriRexApiClient api, LocalSettings setting
         => await ConEfirmaAsync(rfc, origen, rutas,
             async (normalizado, fiel, c) => await sesionesFacturas.EnviarAsync(
                 SesionesFacturas.Clave(CuentaLocal, normalizado, consulta.Portal),
-                async (requestId, c2) => await api.EnviarFielAsync(consulta.Ruta, consulta.Query(requestId), normalizado, fiel, "application/zip, text/plain", c2),
+                async (requestId, c2) => await api.EnviarFielAsync(consulta.Ruta, consulta.Query(requestId), normalizado, fiel, DeclaracionesApi.Accept, c2),
                 c),
             r => r.RechazoPorLlaveDeCifrado,
             (normalizado, r, nota, contextoError) => GuardarDeclaraciones(consulta, normalizado, r, nota, contextoError),
@@ -739,7 +733,7 @@ public sealed class ConstanciaTools(RalriRexApiClient api, LocalSettings setting
         {
             // A null body is read as empty. Archivos signals an unreadable package with
             // InvalidDataException, which is caught below.
-            pdfs = PaqueteDeclaraciones.Archivos(respuesta.Cuerpo ?? [])!;
+            pdfs = PaqueteDeclaraciones.Archivos(respuesta.Cuerpo ?? []);
         }
         catch (InvalidDataException ex)
         {
@@ -921,7 +915,7 @@ public sealed class ConstanciaTools(RalriRexApiClient api, LocalSettings setting
     // Envía una búsqueda o descarga de facturas por la sesión del SAT reutilizable de este RFC en este servidor.
     private Task<RespuestaApi> EnviarFacturasAsync(FiltroFacturas filtro, string rfc, FielCifrada? fiel, CancellationToken ct)
         => sesionesFacturas.EnviarAsync(SesionesFacturas.Clave(CuentaLocal, rfc), async (requestId, c)
-            => await api.EnviarFielAsync("api/v2/Consultar/facfiel", filtro.Query(requestId), rfc, fiel, "application/json, text/plain", c), ct);
+            => await api.EnviarFielAsync(ConsultaFacturas.Ruta, filtro.Query(requestId), rfc, fiel, ConsultaFacturas.Accept, c), ct);
 
     // Lee la lista de facturas de una respuesta; los errores salen ya formateados.
     private static CallToolResult? LeerFacturas(FiltroFacturas filtro, Documento documento, string rfc, RespuestaApi respuesta,

@@ -1,4 +1,5 @@
 using System.Globalization;
+using RalriRex.Mcp.Core;
 
 namespace RalriRex.Mcp.Local.Consultas;
 
@@ -21,12 +22,8 @@ public static class CatalogoConsultas
     /// <summary>
     /// The options keep the order given, which is the order they are listed in the choice.
     /// </summary>
-    private static IReadOnlyList<KeyValuePair<string, string>> Opciones(params (string Clave, string Texto)[] o)
-    {
-        var lista = new List<KeyValuePair<string, string>>();
-        lista.AddRange(o.Select(x => new KeyValuePair<string, string>(x.Clave, x.Texto)));
-        return lista;
-    }
+    private static IReadOnlyList<KeyValuePair<string, string>> Opciones(params (string Clave, string Texto)[] o) =>
+        o.Select(x => new KeyValuePair<string, string>(x.Clave, x.Texto)).ToList();
 
     /// <summary>
     /// Query builder for lookups with no inputs: empty query and no error.
@@ -171,8 +168,8 @@ public static class CatalogoConsultas
     {
         ejercicio = texto?.Trim() ?? "";
         var max = DateTime.UtcNow.Year;
-        if (!int.TryParse(ejercicio, NumberStyles.None, CultureInfo.InvariantCulture, out var y) || y < 2000 || y > max)
-            return $"Escribe el ejercicio (año entre 2000 y {max}).";
+        if (!int.TryParse(ejercicio, NumberStyles.None, CultureInfo.InvariantCulture, out var y) || y < DeclaracionesApi.PrimerEjercicio || y > max)
+            return $"Escribe el ejercicio (año entre {DeclaracionesApi.PrimerEjercicio} y {max}).";
         return null;
     }
 

@@ -168,14 +168,13 @@ internal sealed class PanelConsultas : UserControl
                     // A default year must lie between 2000 and the current year, because
                     // NumericUpDown rejects values outside Minimum..Maximum. Without a numeric
                     // default, the field shows the previous year.
-                    NumericUpDown numero = new()
+                    campo = new NumericUpDown
                     {
-                        Minimum = 2000,
+                        Minimum = DeclaracionesApi.PrimerEjercicio,
                         Maximum = DateTime.Today.Year,
                         Value = int.TryParse(p.Default, out int d) ? d : DateTime.Today.Year - 1,
                         Width = 90,
                     };
-                    campo = numero;
                     break;
 
                 case TipoParametro.Eleccion:
@@ -434,11 +433,11 @@ internal sealed class PanelConsultas : UserControl
         HttpClient ralrirex = new(new AutenticacionRalriRexHandler(new ProveedorTokenDinamico(() => LocalSettings.LeerCredencial(Env).Credencial, () =>
         {
             HttpClient cliente = new();
-            ClienteRalriRex.Configurar(cliente, _apiBaseUrl, TimeSpan.FromSeconds(30), "app");
+            ClienteRalriRex.Configurar(cliente, _apiBaseUrl, TimeSpan.FromSeconds(30), ClienteRalriRex.ComentarioApp);
             return cliente;
         }, TimeProvider.System)) { InnerHandler = new HttpClientHandler() });
         // Las consultas pueden tardar hasta un minuto por RFC.
-        ClienteRalriRex.Configurar(ralrirex, _apiBaseUrl, TimeSpan.FromMinutes(10), "app");
+        ClienteRalriRex.Configurar(ralrirex, _apiBaseUrl, TimeSpan.FromMinutes(10), ClienteRalriRex.ComentarioApp);
         RalriRexApiClient client = new(ralrirex, TimeProvider.System);
         _ejecutor = new EjecutorConsultas(client, new LlaveCifradoCache(TimeProvider.System), Env, TimeProvider.System);
         _keyDelEjecutor = key;
