@@ -83,7 +83,7 @@ internal sealed class FormRalriRex : Form
     private readonly Button _btnAgregar = Boton("Agregar RFC…");
     private readonly Button _btnEditar = Boton("Editar RFC…");
     private readonly Button _btnVerificar = Boton("Verificar");
-    private readonly Button _btnMigrar = Boton("Cifrar contraseña");
+    private readonly Button _btnCifrar = Boton("Cifrar contraseña");
     private readonly Button _btnQuitar = Boton("Quitar RFC");
     private readonly Button _btnActualizar = Boton("Actualizar");
     private readonly Label _lblDetalle = Nota("Selecciona un RFC para ver su estado.");
@@ -163,7 +163,7 @@ internal sealed class FormRalriRex : Form
             }
         };
         _btnVerificar.Click += (_, _) => VerificarSeleccionado();
-        _btnMigrar.Click += (_, _) => CifrarContrasenaTxt();
+        _btnCifrar.Click += (_, _) => CifrarContrasenaTxt();
         _btnQuitar.Click += (_, _) => QuitarSeleccionado();
         _btnActualizar.Click += (_, _) => RefrescarArbol();
         _chkEnviarPdf.Click += (_, _) => AlternarEnviarPdf();
@@ -329,7 +329,7 @@ internal sealed class FormRalriRex : Form
         cuerpo.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
 
         var botones = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false };
-        foreach (var boton in new[] { _btnAgregar, _btnEditar, _btnVerificar, _btnMigrar, _btnQuitar, _btnActualizar })
+        foreach (var boton in new[] { _btnAgregar, _btnEditar, _btnVerificar, _btnCifrar, _btnQuitar, _btnActualizar })
         {
             boton.Width = 150;
             botones.Controls.Add(boton);
@@ -480,7 +480,7 @@ internal sealed class FormRalriRex : Form
         _btnVerificar.Enabled = e?.Rfc is not null && e.Info?.Archivos is not null;
         _btnQuitar.Enabled = e?.Rfc is not null;
         _btnEditar.Enabled = e?.Rfc is not null && _borrador.FielDir is not null;
-        _btnMigrar.Enabled = e?.Rfc is not null && LocalFielStore.ArchivoContrasenaEnClaro(e.Carpeta) is not null;
+        _btnCifrar.Enabled = e?.Rfc is not null && LocalFielStore.ArchivoContrasenaEnClaro(e.Carpeta) is not null;
         _btnAgregar.Enabled = _borrador.FielDir is not null;
         if (e is null)
         {
