@@ -14,10 +14,10 @@ public static class CatalogoConsultas
     private const string Json = "application/json, text/plain";
 
     /// <summary>Formato de fecha que usa la API: &quot;yyyy-MM-dd HH:mm:ss&quot;.</summary>
-    public const string FormatoFechaApi = "yyyy-MM-dd HH:mm:ss";
+    public const string FormatoFechaApi = ConsultaFacturas.FormatoFechaApi;
 
     /// <summary>Maximo de dias que acepta el SAT entre la fecha inicial y la final de facturacion.</summary>
-    public const int MaxDiasRango = 365;
+    public const int MaxDiasRango = ConsultaFacturas.MaxDiasRango;
 
     /// <summary>
     /// The options keep the order given, which is the order they are listed in the choice.
